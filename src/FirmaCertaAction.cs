@@ -142,6 +142,7 @@ namespace CAFirmaCerta
         {
             // Only the libraries registered from the saved options are unregistered.
             base.Uninstall(savedState);
+            KillProcess("fchttpserver");
 
             string targetdir = savedState["TargetDir"].ToString();
             StringCollection options = getOptions(savedState);
