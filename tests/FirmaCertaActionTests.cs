@@ -29,6 +29,8 @@ namespace CAFirmaCerta.Tests
             foreach (Process server in Process.GetProcessesByName("fchttpserver"))
                 server.Kill();
             Servers(0);
+            foreach (string path in Registered())
+                FirmaCertaAction.Register_Dlls(path, true);
             Directory.Delete(dir, true);
         }
 
